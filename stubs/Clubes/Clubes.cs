@@ -14,7 +14,7 @@ namespace Clubes
             var escucha = new HttpListener();
             escucha.Prefixes.Add("http://127.0.0.1:" + (args.Length > 0 ? args[0] : "8077") + "/");
             escucha.Start();
-            Console.WriteLine("Club de prueba en " + escucha.Prefixes.ToString());
+            Console.WriteLine("Club de prueba en " + string.Join(" ", escucha.Prefixes));
             while (true)
             {
                 HttpListenerContext c = escucha.GetContext();
