@@ -2,6 +2,8 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Threading;
 using System.Windows.Forms;
 using GalvaLio;
 using Xunit;
@@ -64,6 +66,27 @@ namespace Tests
             v = Panel.Abrir(Panel.SinServidor());
             Panel.Esperar(() => Panel.Pagina(v).Contains("Sin conexión con RalmeLio"));
             Assert.Contains("no cargó: CannotConnect", File.ReadAllText(Path.Combine(App.DirDatos, "registro.log")));
+        }
+
+        [Fact]
+        public void InicioConErrorDelServidorVuelveAlInicioUnaSolaVez()
+        {
+            string servidor = Panel.SinServidor();
+            var escucha = new HttpListener();
+            escucha.Prefixes.Add(servidor + "/");
+            escucha.Start();
+            new Thread(() =>
+            {
+                try { while (true) { HttpListenerContext c = escucha.GetContext(); c.Response.StatusCode = 500; c.Response.Close(); } }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+            string registro = Path.Combine(App.DirDatos, "registro.log");
+            int antes = File.Exists(registro) ? File.ReadAllLines(registro).Length : 0;
+            v = Panel.Abrir(servidor);
+            Thread.Sleep(2000);
+            escucha.Close();
+            string[] errores = File.ReadAllLines(registro).Skip(antes).Where(l => l.Contains("error de navegación")).ToArray();
+            Assert.Equal(2, errores.Length);
         }
 
         [Fact]

@@ -30,6 +30,7 @@ namespace GalvaLio
         private bool irAlModulo;
         private double zoom = 1.0;
         private bool otraPersona; // true si pidió cambiar de persona (salir)
+        private bool volvioAlInicio; // true si ya volvió al inicio por un error y nada cargó después
 
         public Ventana()
         {
@@ -240,7 +241,7 @@ namespace GalvaLio
         private static bool SinRed(CoreWebView2WebErrorStatus st)
         {
             // Only these statuses count as "no network" and get the offline page; any other
-            // failure sends the window back to the start page.
+            // failure sends the window back to the start page, once until a page loads again.
             return st == CoreWebView2WebErrorStatus.HostNameNotResolved
                 || st == CoreWebView2WebErrorStatus.CannotConnect
                 || st == CoreWebView2WebErrorStatus.ConnectionReset
@@ -306,9 +307,11 @@ namespace GalvaLio
                 && !SinRed(e.WebErrorStatus))
             {
                 App.Anotar("error de navegación: " + e.WebErrorStatus);
-                Ir(App.Inicio); // vuelve a empezar, solo
+                // vuelve a empezar, solo, una vez: si el inicio también falla, queda en el error
+                if (!volvioAlInicio) { volvioAlInicio = true; Ir(App.Inicio); }
                 return;
             }
+            if (e.IsSuccess) volvioAlInicio = false;
             if (!e.IsSuccess && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled)
             {
                 App.Anotar("no cargó: " + e.WebErrorStatus);
