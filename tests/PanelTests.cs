@@ -101,7 +101,7 @@ namespace Tests
             Assert.Equal(2, Panel.Esperar(v, "fin " + Universo).Length);
             Panel.Boton(v, "⌂ Inicio");
             Panel.Esperar(v, "fin " + App.Inicio);
-            System.Threading.Thread.Sleep(500);
+            Thread.Sleep(500);
             Assert.Equal(2, Panel.Esperar(v, "fin " + App.Inicio).Length);
         }
 

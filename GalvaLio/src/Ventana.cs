@@ -193,9 +193,8 @@ namespace GalvaLio
         {
             try
             {
-                // The hardware reading runs on a pool thread so the window keeps painting; the
-                // cast picks the Func<string> overload of Task.Run.
-                string hw = await Task.Run((Func<string>)Huella.Calcular);
+                // The hardware reading runs on a pool thread so the window keeps painting.
+                string hw = await Task.Run(Huella.Calcular);
                 var env = await CoreWebView2Environment.CreateAsync(null,
                     Path.Combine(App.DirDatos, "WebView2"), null);
                 await web.EnsureCoreWebView2Async(env);
